@@ -190,7 +190,7 @@ namespace AIPurchaseEntry.Config
                         {
                             // Listing is best-effort. On failure the test still runs the requested
                             // model and the fixed fallbacks.
-                            string listUrl = $"https://generativelanguage.googleapis.com/v1beta/models?key={apiKey.Trim()}";
+                            string listUrl = $"{Instance.GeminiApiBaseUrl}/v1beta/models?key={apiKey.Trim()}";
                             var listResp = await client.GetAsync(listUrl).ConfigureAwait(false);
                             if (listResp.IsSuccessStatusCode)
                             {
@@ -250,7 +250,7 @@ namespace AIPurchaseEntry.Config
                         {
                             try
                             {
-                                string url = $"https://generativelanguage.googleapis.com/v1beta/models/{candidateModel}:generateContent?key={apiKey.Trim()}";
+                                string url = $"{Instance.GeminiApiBaseUrl}/v1beta/models/{candidateModel}:generateContent?key={apiKey.Trim()}";
                                 // A tiny prompt with a 5-token cap keeps each probe cheap. Any 2xx
                                 // counts as success, and the reply text is not checked.
                                 var payload = new
@@ -287,7 +287,7 @@ namespace AIPurchaseEntry.Config
                     {
                         // Only one model is tried, with no fallback list.
                         string effectiveModel = !string.IsNullOrWhiteSpace(model) ? model : "llama-3.2-90b-vision-preview";
-                        string url = "https://api.groq.com/openai/v1/chat/completions";
+                        string url = Instance.GroqApiBaseUrl + "/openai/v1/chat/completions";
                         // Groq uses an OpenAI-style Bearer header. Setting it on this per-call
                         // client keeps it from reaching other requests.
                         client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiKey.Trim());
@@ -338,6 +338,11 @@ namespace AIPurchaseEntry.Config
         public string ActiveCloudProvider { get; set; } = "gemini"; // "gemini" or "groq"
         public ProviderKeyConfig Gemini { get; set; } = new ProviderKeyConfig { Model = "gemini-3.8-flash" };
         public ProviderKeyConfig Groq { get; set; } = new ProviderKeyConfig { Model = "llama-3.2-90b-vision-preview" };
+        /// <summary>
+        /// Where the Gemini and Groq requests go; the defaults are the providers' own hosts.
+        /// </summary>
+        public string GeminiApiBaseUrl { get; set; } = "https://generativelanguage.googleapis.com";
+        public string GroqApiBaseUrl { get; set; } = "https://api.groq.com";
         public bool WatchFolderEnabled { get; set; } = false;
         public string WatchFolderPath { get; set; } = string.Empty;
         public decimal DefaultTargetMarkupPct { get; set; } = 20.0m;

@@ -223,7 +223,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                 // every other name is passed through unchanged.
                 string effectiveModel = !string.IsNullOrWhiteSpace(model) && !string.Equals(model, "gemini-2.0-flash", StringComparison.OrdinalIgnoreCase)
                                         ? model : "gemini-1.5-flash";
-                string url = "https://generativelanguage.googleapis.com/v1beta/models/" + effectiveModel + ":generateContent?key=" + apiKey;
+                string url = AIPurchaseSettings.Instance.GeminiApiBaseUrl + "/v1beta/models/" + effectiveModel + ":generateContent?key=" + apiKey;
 
                 var partsList = new List<object>();
                 // The prompt part comes first and the images follow in file order, which the
@@ -621,7 +621,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
             {
                 string effectiveModel = !string.IsNullOrWhiteSpace(model) && !string.Equals(model, "gemini-2.0-flash", StringComparison.OrdinalIgnoreCase)
                                         ? model : "gemini-1.5-flash";
-                string url = "https://generativelanguage.googleapis.com/v1beta/models/" + effectiveModel + ":generateContent?key=" + apiKey;
+                string url = AIPurchaseSettings.Instance.GeminiApiBaseUrl + "/v1beta/models/" + effectiveModel + ":generateContent?key=" + apiKey;
 
                 string base64Data = Convert.ToBase64String(fileBytes);
 
@@ -722,7 +722,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
             {
                 // A blank model falls back to the default Groq vision model.
                 string effectiveModel = !string.IsNullOrWhiteSpace(model) ? model : "llama-3.2-90b-vision-preview";
-                string url = "https://api.groq.com/openai/v1/chat/completions";
+                string url = AIPurchaseSettings.Instance.GroqApiBaseUrl + "/openai/v1/chat/completions";
 
                 string base64Data = Convert.ToBase64String(fileBytes);
                 // The file is sent inline as a base64 data URL inside the image_url part.
