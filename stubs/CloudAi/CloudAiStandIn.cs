@@ -146,8 +146,11 @@ namespace CloudAi
             if (documents.Count == 0) return "OK";
             if (documents.Count == 1) return documents[0];
 
-            var merged = JObject.Parse(documents[0]);
-            merged["items"] = new JArray(documents.SelectMany(d => JObject.Parse(d)["items"] as JArray ?? new JArray()));
+            // A document may wrap its object in a markdown fence or prose: the object is read from its
+            // first brace to its last.
+            JObject Read(string d) => JObject.Parse(d.Substring(d.IndexOf('{'), d.LastIndexOf('}') - d.IndexOf('{') + 1));
+            var merged = Read(documents[0]);
+            merged["items"] = new JArray(documents.SelectMany(d => Read(d)["items"] as JArray ?? new JArray()));
             return merged.ToString(Formatting.None);
         }
 
