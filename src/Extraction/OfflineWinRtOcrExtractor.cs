@@ -72,7 +72,7 @@ namespace AIPurchaseEntry.Extraction
             date = default(DateTime);
             if (string.IsNullOrWhiteSpace(text)) return false;
             // Month names are title-cased so that "AUG" and "aug" parse like "Aug".
-            string s = Regex.Replace(Regex.Replace(text.Trim(), @"\s+", " "), @"[A-Za-z]+", m => m.Value.Substring(0, 1).ToUpperInvariant() + m.Value.Substring(1).ToLowerInvariant());
+            string s = TitleCaseWords(Regex.Replace(text.Trim(), @"\s+", " "));
             if (DateTime.TryParseExact(s, DayMonthYearFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)) return true;
             if (DateTime.TryParseExact(s, MonthYearFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime month))
             {
@@ -354,7 +354,7 @@ namespace AIPurchaseEntry.Extraction
                 : new[] { format.Replace("DD", "dd").Replace("YYYY", "yyyy"), Regex.Replace(format.Replace("DD", "d").Replace("YYYY", "yyyy").Replace("dd", "d"), "(?<!M)MM(?!M)", "M") };
             foreach (Match candidate in InvoiceDatePattern.Matches(text))
             {
-                string value = Regex.Replace(candidate.Value, @"[A-Za-z]+", m => m.Value.Substring(0, 1).ToUpperInvariant() + m.Value.Substring(1).ToLowerInvariant());
+                string value = TitleCaseWords(candidate.Value);
                 if (DateTime.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime date)) return date;
             }
             return null;
@@ -400,7 +400,6 @@ namespace AIPurchaseEntry.Extraction
             int absorbed = 0;
             for (int i = 0; i < rows.Count; i++)
             {
-                var cells = Cells(rows[i]);
                 if (layout == "stacked_label_value")
                 {
                     var (field, value) = Label(rows[i], t);
@@ -445,6 +444,7 @@ namespace AIPurchaseEntry.Extraction
                     continue;
                 }
 
+                var cells = Cells(rows[i]);
                 if (!cells.Any(IsNumber))
                 {
                     // A row without numbers names the next item when that row has numbers but no
@@ -511,8 +511,8 @@ namespace AIPurchaseEntry.Extraction
 
                 var percents = cells.Skip(tail).Where(c => c.EndsWith("%")).ToList();
                 if (percents.Count > 0) line.TaxPct = ParseNumber(percents[0], separator);
-                var numbers = cells.Skip(tail).Where(c => !c.EndsWith("%")).Select(c => ParseNumber(c, separator)).ToList();
                 var tokens = cells.Skip(tail).Where(c => !c.EndsWith("%")).ToList();
+                var numbers = tokens.Select(c => ParseNumber(c, separator)).ToList();
                 if (first == 1)
                 {
                     // A leading number may be the quantity (quantity-first tables) rather than a
@@ -625,6 +625,8 @@ namespace AIPurchaseEntry.Extraction
             }
             return cells;
         }
+
+        private static string TitleCaseWords(string text) => Regex.Replace(text, @"[A-Za-z]+", m => m.Value.Substring(0, 1).ToUpperInvariant() + m.Value.Substring(1).ToLowerInvariant());
 
         private static bool IsNumber(string token) => NumberToken.IsMatch(token);
 
