@@ -28,6 +28,7 @@ namespace AIPurchaseEntry
         private ToolStripMenuItem _countMenuItem;
         private Thread _trayThread;
         private Dispatcher _wpfDispatcher;
+        private SynchronizationContext _trayContext;
 
         private int _processedCount = 0;
         private Icon _currentCustomIcon = null;
@@ -60,6 +61,9 @@ namespace AIPurchaseEntry
             try
             {
                 _contextMenu = new ContextMenuStrip();
+                // Creating the menu installed this thread's WinForms context; Dispose sends its
+                // cleanup through it.
+                _trayContext = SynchronizationContext.Current;
 
                 // Status item
                 _statusMenuItem = new ToolStripMenuItem("✨ AI Purchase Scanner: Ready");
@@ -135,7 +139,7 @@ namespace AIPurchaseEntry
         /// </summary>
         public void IncrementProcessedCount()
         {
-            _processedCount++;
+            Interlocked.Increment(ref _processedCount);
             UpdateStatusUI();
         }
 
@@ -336,6 +340,14 @@ namespace AIPurchaseEntry
         {
             try
             {
+                // The tray controls belong to the tray thread, and ExitThread ends only the loop
+                // of the thread that calls it, so a call from any other thread is sent there.
+                if (_trayContext != null && _trayThread.IsAlive && Thread.CurrentThread != _trayThread)
+                {
+                    _trayContext.Send(_ => Dispose(), null);
+                    return;
+                }
+
                 // The icon is disposed in its own try, so a failure there does not skip hiding and
                 // disposing the tray icon.
                 if (_currentCustomIcon != null)
@@ -353,7 +365,7 @@ namespace AIPurchaseEntry
                     _notifyIcon = null;
                 }
                 _contextMenu?.Dispose();
-                // Ends the message loop of the thread that calls Dispose.
+                // Ends the tray thread's message loop.
                 System.Windows.Forms.Application.ExitThread();
             }
             catch { }

@@ -827,8 +827,9 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                     int row = 1;
                     foreach (JToken item in items)
                     {
-                        // Qty is floored at 1: a missing, zero, negative or fractional value such
-                        // as 0.5 becomes 1. Row numbers are 1-based in array order.
+                        // A missing or zero qty becomes 1; a fractional qty such as 0.5 kg or a
+                        // negative return qty is kept. Row numbers are 1-based in array order.
+                        decimal qty = SafeDecimal(item["qty"]);
                         var line = new ExtractedInvoiceLine
                         {
                             RowNumber = row++,
@@ -837,8 +838,8 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                             HsnCode = (item["hsnCode"]?.ToString())?.Trim(),
                             Barcode = (item["barcode"]?.ToString())?.Trim(),
                             BatchNo = (item["batchNo"]?.ToString())?.Trim(),
-                            Qty = Math.Max(SafeDecimal(item["qty"]), 1m),
-                            Unit = (item["unit"]?.ToString())?.Trim() ?? "PCS",
+                            Qty = qty != 0m ? qty : 1m,
+                            Unit = (item.Value<string>("unit"))?.Trim() ?? "PCS",
                             Rate = SafeDecimal(item["rate"]),
                             DiscountPct = SafeDecimal(item["discountPct"]),
                             DiscountAmt = SafeDecimal(item["discountAmt"]),

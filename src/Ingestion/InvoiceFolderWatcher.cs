@@ -59,6 +59,9 @@ namespace AIPurchaseEntry.Ingestion
                 };
 
                 _watcher.Created += OnFileCreated;
+                // A file written under a temporary name and then renamed to its final one is seen
+                // only by the rename.
+                _watcher.Renamed += OnFileCreated;
                 _logger.Info("InvoiceFolderWatcher started monitoring: " + settings.WatchFolderPath);
             }
             catch (Exception ex)
@@ -75,6 +78,7 @@ namespace AIPurchaseEntry.Ingestion
                 // no callback runs on a disposed watcher.
                 _watcher.EnableRaisingEvents = false;
                 _watcher.Created -= OnFileCreated;
+                _watcher.Renamed -= OnFileCreated;
                 _watcher.Dispose();
                 _watcher = null;
                 _logger.Debug("InvoiceFolderWatcher stopped.");

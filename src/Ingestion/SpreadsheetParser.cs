@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using DevExpress.Spreadsheet;
 using NLog;
 using AIPurchaseEntry.Models;
@@ -86,8 +87,10 @@ namespace AIPurchaseEntry.Ingestion
                     return;
                 }
 
-                int totalRows = usedRange.RowCount;
-                int totalCols = usedRange.ColumnCount;
+                // Cells are indexed from the sheet's first cell, and the used range may start
+                // below or right of it, so its last row and column bound the loops.
+                int totalRows = usedRange.BottomRowIndex + 1;
+                int totalCols = usedRange.RightColumnIndex + 1;
 
                 // 1. Locate header row and map columns
                 int headerRowIdx = -1;
@@ -190,7 +193,9 @@ namespace AIPurchaseEntry.Ingestion
             if (lines[0].Contains('\t')) delimiter = '\t';
             else if (lines[0].Contains(';') && !lines[0].Contains(',')) delimiter = ';';
 
-            string[] headers = lines[0].Split(delimiter);
+            // A delimiter inside a quoted field, such as "1,250.50", does not split it.
+            string splitPattern = Regex.Escape(delimiter.ToString()) + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)";
+            string[] headers = Regex.Split(lines[0], splitPattern);
             var colMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int c = 0; c < headers.Length; c++)
             {
@@ -204,7 +209,7 @@ namespace AIPurchaseEntry.Ingestion
                 string row = lines[r];
                 if (string.IsNullOrWhiteSpace(row)) continue;
 
-                string[] parts = row.Split(delimiter);
+                string[] parts = Regex.Split(row, splitPattern);
                 int nameIdx = colMap.ContainsKey("name") ? colMap["name"] : -1;
                 // Rows shorter than the name column are skipped. With no name header, every row is
                 // skipped.
@@ -217,10 +222,10 @@ namespace AIPurchaseEntry.Ingestion
                 decimal rate = GetCsvDecimal(parts, colMap, "rate");
                 decimal amt = GetCsvDecimal(parts, colMap, "amount");
 
-                // Unlike the Excel path, qty and rate are not derived from the amount here. Amount
-                // 150 with no rate gives qty 1 and rate 0, which the recalculation then turns into
-                // amount 0.
+                // Unlike the Excel path, qty is not derived from the amount here. Amount 150 with
+                // no rate gives qty 1 and rate 150, as the recalculation needs a rate.
                 if (qty <= 0) qty = 1;
+                if (rate <= 0 && amt > 0) rate = Math.Round(amt / qty, 2);
                 if (amt <= 0 && rate > 0) amt = Math.Round(qty * rate, 2);
 
                 var line = new ExtractedInvoiceLine
@@ -267,7 +272,8 @@ namespace AIPurchaseEntry.Ingestion
         /// <summary>
         /// The first matching branch wins, so branch order decides ambiguous headers. "Item Code"
         /// maps to name and "Tax Amount" maps to amount. "Unit Price" maps to rate because "price"
-        /// is tested before "unit". A "Description" header becomes the name column.
+        /// is tested before "unit". A "Description" header becomes the name column, or the
+        /// description column when a name column comes before it.
         /// </summary>
         private void MapHeaderKey(string header, int colIndex, Dictionary<string, int> map)
         {
@@ -277,6 +283,7 @@ namespace AIPurchaseEntry.Ingestion
                 // The name key keeps the first matching column, while every other key is
                 // overwritten by the last matching column.
                 if (!map.ContainsKey("name")) map["name"] = colIndex;
+                else if (h.Contains("description")) map["desc"] = colIndex;
             }
             else if (h.Contains("qty") || h.Contains("quantity") || h.Contains("pcs"))
             {
@@ -384,7 +391,10 @@ namespace AIPurchaseEntry.Ingestion
                 // "(50)" gives -50.
                 if (cell.Value.IsNumeric)
                 {
-                    return Convert.ToDecimal(cell.Value.NumericValue);
+                    // A cell formatted as a percentage holds the fraction, so 18% is stored as
+                    // 0.18 and read here as 18.
+                    decimal numeric = Convert.ToDecimal(cell.Value.NumericValue);
+                    return cell.NumberFormat.Contains("%") ? numeric * 100 : numeric;
                 }
                 else
                 {

@@ -146,9 +146,11 @@ namespace AIPurchaseEntry.Models
                 RecalculateAmount(); 
             } 
         }
-        public decimal DiscountPct { get => _discountPct; set { _discountPct = value; OnPropertyChanged(); RecalculateAmount(); } }
+        // A percentage taken back to zero drops the amount it gave; a flat amount set with no
+        // percentage is kept.
+        public decimal DiscountPct { get => _discountPct; set { if (_discountPct > 0 && value <= 0) _discountAmt = 0; _discountPct = value; OnPropertyChanged(); RecalculateAmount(); } }
         public decimal DiscountAmt { get => _discountAmt; set { _discountAmt = value; OnPropertyChanged(); } }
-        public decimal TaxPct { get => _taxPct; set { _taxPct = value; OnPropertyChanged(); RecalculateAmount(); } }
+        public decimal TaxPct { get => _taxPct; set { if (_taxPct > 0 && value <= 0) _taxAmt = 0; _taxPct = value; OnPropertyChanged(); RecalculateAmount(); } }
         public decimal TaxAmt { get => _taxAmt; set { _taxAmt = value; OnPropertyChanged(); } }
         public decimal Amount { get => _amount; set { _amount = value; OnPropertyChanged(); } }
 

@@ -158,10 +158,15 @@ namespace AIPurchaseEntry.Reconciliation
                                 : $"SELECT COUNT(1) FROM Purchase_header WHERE is_deleted = 0 AND (ref_no = '{safeInv}' OR bill_no = '{safeInv}')";
 
                             object taskObj = method.Invoke(dalInstance, new object[] { sql });
-                            await ((Task)taskObj).ConfigureAwait(false);
-                            PropertyInfo prop = taskObj.GetType().GetProperty("Result");
+                            // The synchronous ExecuteScalar returns the scalar itself.
+                            object scalar = taskObj;
+                            if (taskObj is Task task)
+                            {
+                                await task.ConfigureAwait(false);
+                                scalar = taskObj.GetType().GetProperty("Result")?.GetValue(taskObj);
+                            }
                             // A null scalar counts as 0, so it is read as "not a duplicate".
-                            int count = Convert.ToInt32(prop?.GetValue(taskObj) ?? 0);
+                            int count = Convert.ToInt32(scalar ?? 0);
                             return count > 0;
                         }
                     }

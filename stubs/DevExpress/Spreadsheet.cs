@@ -1,5 +1,5 @@
 // Stand-in for the DevExpress Spreadsheet API (DevExpress.Spreadsheet): the workbook is read with
-// ExcelDataReader, and each sheet is held as a grid of cell values.
+// ExcelDataReader, and each sheet is held as a grid of cell values and their number formats.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -27,13 +27,20 @@ namespace DevExpress.Spreadsheet
                 do
                 {
                     var rows = new List<object[]>();
+                    var formats = new List<string[]>();
                     while (reader.Read())
                     {
                         var row = new object[reader.FieldCount];
-                        for (int c = 0; c < row.Length; c++) row[c] = reader.GetValue(c);
+                        var rowFormats = new string[reader.FieldCount];
+                        for (int c = 0; c < row.Length; c++)
+                        {
+                            row[c] = reader.GetValue(c);
+                            rowFormats[c] = reader.GetNumberFormatString(c);
+                        }
                         rows.Add(row);
+                        formats.Add(rowFormats);
                     }
-                    Worksheets.Add(new Worksheet(rows));
+                    Worksheets.Add(new Worksheet(rows, formats));
                 } while (reader.NextResult());
             }
         }
@@ -46,20 +53,36 @@ namespace DevExpress.Spreadsheet
     public class Worksheet
     {
         private readonly List<object[]> _rows;
+        private readonly List<string[]> _formats;
 
-        internal Worksheet(List<object[]> rows)
+        internal Worksheet(List<object[]> rows, List<string[]> formats)
         {
             _rows = rows;
+            _formats = formats;
             Cells = new CellCollection(this);
         }
 
         public CellCollection Cells { get; }
 
+        /// <summary>
+        /// The smallest block that holds every non-empty cell; it need not start at A1.
+        /// </summary>
         public CellRange GetUsedRange()
         {
-            int cols = 0;
-            foreach (var row in _rows) cols = Math.Max(cols, row.Length);
-            return new CellRange { RowCount = _rows.Count, ColumnCount = cols };
+            int top = -1, left = int.MaxValue, bottom = -1, right = -1;
+            for (int r = 0; r < _rows.Count; r++)
+            {
+                for (int c = 0; c < _rows[r].Length; c++)
+                {
+                    if (new CellValue(_rows[r][c]).IsEmpty) continue;
+                    if (top < 0) top = r;
+                    bottom = r;
+                    left = Math.Min(left, c);
+                    right = Math.Max(right, c);
+                }
+            }
+            if (top < 0) return new CellRange();
+            return new CellRange { TopRowIndex = top, LeftColumnIndex = left, BottomRowIndex = bottom, RightColumnIndex = right };
         }
 
         public class CellCollection
@@ -75,8 +98,8 @@ namespace DevExpress.Spreadsheet
             {
                 get
                 {
-                    object value = row < _sheet._rows.Count && column < _sheet._rows[row].Length ? _sheet._rows[row][column] : null;
-                    return new Cell(new CellValue(value));
+                    bool inSheet = row < _sheet._rows.Count && column < _sheet._rows[row].Length;
+                    return new Cell(new CellValue(inSheet ? _sheet._rows[row][column] : null), inSheet ? _sheet._formats[row][column] : null);
                 }
             }
         }
@@ -84,18 +107,25 @@ namespace DevExpress.Spreadsheet
 
     public class CellRange
     {
-        public int RowCount { get; internal set; }
-        public int ColumnCount { get; internal set; }
+        public int TopRowIndex { get; internal set; }
+        public int LeftColumnIndex { get; internal set; }
+        public int BottomRowIndex { get; internal set; } = -1;
+        public int RightColumnIndex { get; internal set; } = -1;
+        public int RowCount => BottomRowIndex - TopRowIndex + 1;
+        public int ColumnCount => RightColumnIndex - LeftColumnIndex + 1;
     }
 
     public class Cell
     {
-        internal Cell(CellValue value)
+        internal Cell(CellValue value, string numberFormat)
         {
             Value = value;
+            NumberFormat = numberFormat ?? "General";
         }
 
         public CellValue Value { get; }
+
+        public string NumberFormat { get; }
 
         public string DisplayText => Value.ToString();
     }

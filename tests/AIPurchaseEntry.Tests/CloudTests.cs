@@ -16,7 +16,7 @@ namespace AIPurchaseEntry.Tests
     /// </summary>
     public class CloudTests : IDisposable
     {
-        private const string Invoice = "```json\n{\"supplierName\":\"Acme\",\"supplierGstin\":\" 29abcde1234f1z5 \",\"invoiceNo\":\"INV-9\",\"invoiceDate\":\"2024-03-12\",\"items\":[{\"name\":\"Green Tea Batch: GT1 Exp: 08/27\",\"qty\":0,\"rate\":100,\"amount\":0},{\"name\":\"Sugar\",\"qty\":2,\"rate\":40,\"amount\":85}],\"grandTotal\":185}\n```";
+        private const string Invoice = "```json\n{\"supplierName\":\"Acme\",\"supplierGstin\":\" 29abcde1234f1z5 \",\"invoiceNo\":\"INV-9\",\"invoiceDate\":\"2024-03-12\",\"items\":[{\"name\":\"Green Tea Batch: GT1 Exp: 08/27\",\"qty\":0,\"rate\":100,\"amount\":0},{\"name\":\"Sugar\",\"qty\":0.5,\"rate\":40,\"amount\":85}],\"grandTotal\":185}\n```";
         private const string SecondPage = "{\"supplierName\":\"Ignored\",\"items\":[{\"name\":\"Salt\",\"qty\":1,\"rate\":20,\"amount\":20}]}";
         private const string ThermalReceipt = "THERMAL MART\nSN Item Qty Rate Amount\n1 Orange 1 400.00 448.00\nPowder\n2 Green Tea 2 100.00 224.00\nTotal 672.00";
 
@@ -58,7 +58,7 @@ namespace AIPurchaseEntry.Tests
             Assert.Equal(("29ABCDE1234F1Z5", "INV-9", new DateTime(2024, 3, 12), file), (data.Header.SupplierGstin, data.Header.InvoiceNo, data.Header.InvoiceDate.Value, data.SourceFilePath));
             var tea = data.Lines[0];
             Assert.Equal(("Green Tea", "GT1", new DateTime(2027, 8, 31), 1m, 100m), (tea.Name, tea.BatchNo, tea.ExpiryDate.Value, tea.Qty, tea.Amount));
-            Assert.Equal(85m, data.Lines[1].Amount);
+            Assert.Equal((0.5m, 85m), (data.Lines[1].Qty, data.Lines[1].Amount));
             Assert.Equal("Gemini (gemini-test)", data.ExtractionEngineUsed);
         }
 

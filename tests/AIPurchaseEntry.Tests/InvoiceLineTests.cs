@@ -17,6 +17,10 @@ namespace AIPurchaseEntry.Tests
 
             line.FreeQty = 2;
             Assert.Equal(44.25m, line.EffectiveCost);
+
+            line.DiscountPct = 0;
+            line.TaxPct = 0;
+            Assert.Equal((0m, 0m, 500m), (line.DiscountAmt, line.TaxAmt, line.Amount));
         }
 
         [Fact]

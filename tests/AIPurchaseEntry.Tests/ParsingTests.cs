@@ -110,16 +110,18 @@ namespace AIPurchaseEntry.Tests
         public void ACsvIsMappedByItsHeaders()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
-            File.WriteAllLines(path, new[] { "Item Description;Qty;Rate;GST %", "\"Green Tea Batch: GT7 Exp: 09/2027\";2;100;5", ";1;5;0", "Sugar;;40;" });
+            File.WriteAllLines(path, new[] { "Item Description;Qty;Rate;GST %;Amount", "\"Green Tea Batch: GT7 Exp: 09/2027\";2;100;5", ";1;5;0", "Sugar;;40;", "\"Salt; Rock\";3;;;150" });
             try
             {
                 var data = new SpreadsheetParser().ParseSpreadsheet(path);
                 Assert.True(data.IsSuccessful);
-                Assert.Equal(new[] { "Green Tea", "Sugar" }, data.Lines.Select(l => l.Name).ToArray());
+                Assert.Equal(new[] { "Green Tea", "Sugar", "Salt; Rock" }, data.Lines.Select(l => l.Name).ToArray());
                 var tea = data.Lines[0];
                 Assert.Equal(("GT7", new DateTime(2027, 9, 30), 210m), (tea.BatchNo, tea.ExpiryDate.Value, tea.Amount));
                 Assert.Equal((1m, "PCS"), (data.Lines[1].Qty, data.Lines[1].Unit));
-                Assert.Equal(250m, data.Header.GrandTotal);
+                // A row with an amount and no rate keeps its amount.
+                Assert.Equal((50m, 150m), (data.Lines[2].Rate, data.Lines[2].Amount));
+                Assert.Equal(400m, data.Header.GrandTotal);
             }
             finally
             {
@@ -128,7 +130,7 @@ namespace AIPurchaseEntry.Tests
         }
 
         [Fact]
-        public void AnXlsxHeaderIsFoundBelowItsTitleBlock()
+        public void AnXlsxHeaderIsFoundBelowItsTitleBlockAwayFromA1()
         {
             var data = new SpreadsheetParser().ParseSpreadsheet(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "invoice.xlsx"));
 
@@ -136,7 +138,9 @@ namespace AIPurchaseEntry.Tests
             Assert.Equal(new[] { "Green Tea", "Orange Powder" }, data.Lines.Select(l => l.Name).ToArray());
             var tea = data.Lines[0];
             Assert.Equal((2m, 100.5m, 201m, "GT1", new DateTime(2027, 7, 31)), (tea.Qty, tea.Rate, tea.Amount, tea.BatchNo, tea.ExpiryDate.Value));
-            Assert.Equal(601m, data.Header.GrandTotal);
+            // The tax column is formatted as a percentage.
+            Assert.Equal((5m, 420m), (data.Lines[1].TaxPct, data.Lines[1].Amount));
+            Assert.Equal(621m, data.Header.GrandTotal);
 
             var missing = new SpreadsheetParser().ParseSpreadsheet(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "none.xls"));
             Assert.False(missing.IsSuccessful);

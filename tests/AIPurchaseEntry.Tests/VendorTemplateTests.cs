@@ -27,6 +27,15 @@ namespace AIPurchaseEntry.Tests
             Assert.Equal("North Supply", reloaded.GetTemplate("North Supply Pvt Ltd").VendorName);
             Assert.Null(reloaded.GetTemplate("Unknown Vendor"));
 
+            // A file that cannot be read at load is not overwritten by a later save.
+            VendorTemplateService unread;
+            using (File.Open(_file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                unread = new VendorTemplateService(_file);
+            }
+            unread.SaveTemplate(new VendorInvoiceTemplate { VendorName = "Late Vendor" });
+            Assert.Equal(2, new VendorTemplateService(_file).GetTemplate(vendorId: 7).NameCol);
+
             Assert.True(reloaded.DeleteTemplate("Acme Traders", null, null));
             Assert.Null(reloaded.GetTemplate(vendorId: 7));
             Assert.False(reloaded.DeleteTemplate("Acme Traders", null, null));
@@ -34,6 +43,19 @@ namespace AIPurchaseEntry.Tests
             reloaded.ResetToDefaults();
             Assert.Null(reloaded.GetTemplate("North Supply"));
             Assert.Equal("DD.MM.YYYY", reloaded.GetTemplate("Bioplex").DateFormat);
+
+            // A bare file name is kept in the current folder.
+            string previousFolder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(_file);
+            try
+            {
+                new VendorTemplateService("bare.json");
+                Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(_file), "bare.json")));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previousFolder;
+            }
         }
 
         [Fact]
