@@ -65,7 +65,7 @@ namespace AIPurchaseEntry
                         _trayManager = new TrayIconManager();
                     }
 
-                    // 1. Hot-Start Folder Watcher on Domain Load
+                    // Start the folder watcher as soon as the plug-in loads
                     try
                     {
                         var watcher = Ingestion.InvoiceFolderWatcher.Instance;

@@ -92,7 +92,7 @@ namespace AIPurchaseEntry.Models
         // Expiry tracking
         private string _expiryWarning;
 
-        // Enhanced fields
+        // Free quantity, pack size and cost tracking
         private decimal _freeQty;
         private int _packMultiplier = 1;
         private decimal _effectiveCost;
@@ -185,7 +185,7 @@ namespace AIPurchaseEntry.Models
         }
         public decimal MatchedMrp { get => _matchedMrp; set { _matchedMrp = value; OnPropertyChanged(); } }
 
-        // Enhanced properties
+        // Free quantity and pack size
         public decimal FreeQty { get => _freeQty; set { _freeQty = value; OnPropertyChanged(); RecalculateAmount(); } }
         public int PackMultiplier { get => _packMultiplier; set { _packMultiplier = value; OnPropertyChanged(); } }
 

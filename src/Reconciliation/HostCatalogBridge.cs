@@ -15,11 +15,10 @@ namespace AIPurchaseEntry.Reconciliation
     /// </summary>
     public static class HostCatalogBridge
     {
-        // 🛡️ PRODUCTION LOGGER
         private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// 🛡️ SAFENET CHECK: Verifies if Free Quantity / Bonus entry is enabled in InventoryPlus global settings
+        /// Verifies if Free Quantity / Bonus entry is enabled in InventoryPlus global settings
         /// </summary>
         public static bool IsFreeQtyEnabled()
         {
@@ -27,7 +26,7 @@ namespace AIPurchaseEntry.Reconciliation
         }
 
         /// <summary>
-        /// 🛡️ Safely resolves the host InventoryPlus DALManager type to prevent NativeImageLoadingException when referencing directly
+        /// Safely resolves the host InventoryPlus DALManager type to prevent NativeImageLoadingException when referencing directly
         /// </summary>
         private static Type ResolveDALType()
         {
@@ -187,7 +186,7 @@ namespace AIPurchaseEntry.Reconciliation
         {
             if (itm == null) return 0;
 
-            // 🛡️ Pre-check total exact duplicates
+            // An exact duplicate already in the catalogue is reused instead of saved again
             try
             {
                 var existingItems = await GetItemsAsync().ConfigureAwait(false);
@@ -274,7 +273,7 @@ namespace AIPurchaseEntry.Reconciliation
             {
                 _logger.Warn(ex, "HostCatalogBridge.SaveItemAsync encountered exception: " + ex.Message);
 
-                // 🛡️ CRITICAL DUPLICATE RESOLUTION: If the error was already exists, we extract and reuse the existing name match!
+                // If the host says the item already exists, the catalogue item of that name is reused.
                 if (ex.ToString().IndexOf("already exist", System.StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     try
