@@ -212,7 +212,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                 return new ExtractedInvoiceData { IsSuccessful = false, ErrorMessage = response.Message, ExtractionEngineUsed = "Gemini (" + config.Model + ") Multi-Page" };
             }
 
-            return ParseExtractedJson(response.RawJson, "Gemini (" + config.Model + ") Multi-Page (" + images.Count.ToString() + " pages)");
+            return ParseExtractedJson(response.RawJson, "Gemini (" + config.Model + ") Multi-Page (" + images.Count + " pages)");
         }
 
         private async Task<(bool Success, string RawJson, string Message)> CallGeminiMultiImageApiAsync(List<(byte[] Data, string Mime)> images, string apiKey, string model)
@@ -833,13 +833,13 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                         var line = new ExtractedInvoiceLine
                         {
                             RowNumber = row++,
-                            Name = (item["name"]?.ToString())?.Trim(),
-                            Description = (item["description"]?.ToString())?.Trim(),
-                            HsnCode = (item["hsnCode"]?.ToString())?.Trim(),
-                            Barcode = (item["barcode"]?.ToString())?.Trim(),
-                            BatchNo = (item["batchNo"]?.ToString())?.Trim(),
+                            Name = item["name"]?.ToString()?.Trim(),
+                            Description = item["description"]?.ToString()?.Trim(),
+                            HsnCode = item["hsnCode"]?.ToString()?.Trim(),
+                            Barcode = item["barcode"]?.ToString()?.Trim(),
+                            BatchNo = item["batchNo"]?.ToString()?.Trim(),
                             Qty = qty != 0m ? qty : 1m,
-                            Unit = (item.Value<string>("unit"))?.Trim() ?? "PCS",
+                            Unit = item.Value<string>("unit")?.Trim() ?? "PCS",
                             Rate = SafeDecimal(item["rate"]),
                             DiscountPct = SafeDecimal(item["discountPct"]),
                             DiscountAmt = SafeDecimal(item["discountAmt"]),

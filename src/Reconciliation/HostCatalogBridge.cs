@@ -34,8 +34,7 @@ namespace AIPurchaseEntry.Reconciliation
             {
                 // Only assemblies already loaded into the domain are searched, so this returns
                 // null until the host has loaded its data layer.
-                Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-                foreach (var asm in assemblies)
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     // Names are tried in this order within each assembly, and the first assembly
                     // with any match wins.
@@ -225,14 +224,11 @@ namespace AIPurchaseEntry.Reconciliation
                             .FirstOrDefault(m => m.Name == "SaveItemsAsync");
                         if (method != null)
                         {
-                            var paramInfos = method.GetParameters();
-                            int paramCount = paramInfos.Length;
-
                             object[] parameters;
                             // The five-parameter overload also takes a CancellationToken; any
                             // other count gets four arguments and, if they don't fit, throws into
                             // the catch below.
-                            if (paramCount == 5)
+                            if (method.GetParameters().Length == 5)
                             {
                                 parameters = new object[] { false, string.Empty, itm, string.Empty, System.Threading.CancellationToken.None };
                             }

@@ -508,7 +508,7 @@ namespace AIPurchaseEntry.Views
                 string supplierName = !string.IsNullOrWhiteSpace(data.Header.MatchedSupplierName) ? data.Header.MatchedSupplierName : data.Header.SupplierName;
                 // A MatchedHeadId of 0 or below means no match and becomes null, e.g. 0 → null and
                 // 17 → 17.
-                int? supplierId = data.Header.MatchedHeadId > 0 ? (int?)data.Header.MatchedHeadId : (int?)null;
+                int? supplierId = data.Header.MatchedHeadId > 0 ? (int?)data.Header.MatchedHeadId : null;
                 await itemMatcher.MatchItemsAsync(supplierKey, data.Lines, null, effectiveTemplate, supplierName, supplierId);
 
                 loadingOverlay.Visibility = Visibility.Collapsed;
