@@ -299,22 +299,22 @@ namespace AIPurchaseEntry
         {
             try
             {
-                var pluginAssemblyDir = System.IO.Path.GetDirectoryName(typeof(TrayIconManager).Assembly.Location);
-                var startupDir = System.AppDomain.CurrentDomain.BaseDirectory;
-                var standardPluginPath = System.IO.Path.Combine(startupDir, "Plugin", "AIPurchaseEntry");
+                var pluginAssemblyDir = Path.GetDirectoryName(typeof(TrayIconManager).Assembly.Location);
+                var startupDir = AppDomain.CurrentDomain.BaseDirectory;
+                var standardPluginPath = Path.Combine(startupDir, "Plugin", "AIPurchaseEntry");
 
                 // Searched in order, and the first existing file wins.
                 var paths = new[]
                 {
-                    System.IO.Path.Combine(pluginAssemblyDir, "AIPurchaseEntry_UserManual.html"),
-                    System.IO.Path.Combine(standardPluginPath, "AIPurchaseEntry_UserManual.html"),
-                    System.IO.Path.Combine(startupDir, "AIPurchaseEntry_UserManual.html"),
+                    Path.Combine(pluginAssemblyDir, "AIPurchaseEntry_UserManual.html"),
+                    Path.Combine(standardPluginPath, "AIPurchaseEntry_UserManual.html"),
+                    Path.Combine(startupDir, "AIPurchaseEntry_UserManual.html"),
                     @"D:\Software Developements\InventoryPlus\Source\Main\InventoryPlus\Plugin\AIPurchaseEntry\AIPurchaseEntry_UserManual.html"
                 };
 
                 foreach (var p in paths)
                 {
-                    if (System.IO.File.Exists(p))
+                    if (File.Exists(p))
                     {
                         // Shell execute hands the .html file to its associated program instead of
                         // trying to run it.

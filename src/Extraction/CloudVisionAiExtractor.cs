@@ -121,7 +121,7 @@ Rules:
 - Identify exact anchor text as it visually appears on the invoice.
 - Detect the true vendor/supplier name (not the buyer/customer).";
 
-        private static readonly NLog.Logger _logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         public string Name => "Cloud Vision AI";
 
@@ -262,7 +262,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                     // 90 seconds here, against 60 for a single file, since the request carries
                     // several images.
                     client.Timeout = TimeSpan.FromSeconds(90.0);
-                    string json = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
+                    string json = JsonConvert.SerializeObject(payload);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                     var res = await client.PostAsync(url, content).ConfigureAwait(false);
@@ -273,7 +273,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                         return (false, null, string.Format("Gemini error ({0}): {1}", res.StatusCode, resBody));
                     }
 
-                    var doc = Newtonsoft.Json.Linq.JObject.Parse(resBody);
+                    var doc = JObject.Parse(resBody);
                     string rawJson = doc["candidates"]?[0]?["content"]?["parts"]?[0]?["text"]?.ToString();
                     return (true, rawJson, null);
                 }
@@ -569,11 +569,11 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                 // directly.
                 try
                 {
-                    var dyn = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(trim);
+                    var dyn = JsonConvert.DeserializeObject<Dictionary<string, object>>(trim);
                     if (dyn != null && dyn.ContainsKey("template"))
                     {
-                        string innerTmplJson = Newtonsoft.Json.JsonConvert.SerializeObject(dyn["template"]);
-                        return Newtonsoft.Json.JsonConvert.DeserializeObject<VendorInvoiceTemplate>(innerTmplJson);
+                        string innerTmplJson = JsonConvert.SerializeObject(dyn["template"]);
+                        return JsonConvert.DeserializeObject<VendorInvoiceTemplate>(innerTmplJson);
                     }
                 }
                 catch { }
@@ -581,7 +581,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
 
             // Throws on malformed JSON; GenerateTemplateFromBytesAsync catches it and reports a
             // parse failure.
-            return Newtonsoft.Json.JsonConvert.DeserializeObject<VendorInvoiceTemplate>(trim);
+            return JsonConvert.DeserializeObject<VendorInvoiceTemplate>(trim);
         }
 
         // ---------------------------------------------------------
@@ -655,7 +655,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                 using (var client = new HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(60.0);
-                    string json = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
+                    string json = JsonConvert.SerializeObject(payload);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                     var resp = await client.PostAsync(url, content).ConfigureAwait(false);
@@ -666,7 +666,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                         return (false, null, string.Format("Gemini API error ({0}): {1}", resp.StatusCode, respStr));
                     }
 
-                    var jo = Newtonsoft.Json.Linq.JObject.Parse(respStr);
+                    var jo = JObject.Parse(respStr);
                     string generatedText = jo["candidates"]?[0]?["content"]?["parts"]?[0]?["text"]?.ToString();
 
                     // An empty reply counts as failure, so the caller's backup-key retry also
@@ -756,7 +756,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                     // Groq takes the key as a Bearer header rather than in the URL.
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
 
-                    string json = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
+                    string json = JsonConvert.SerializeObject(payload);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                     var resp = await client.PostAsync(url, content).ConfigureAwait(false);
@@ -767,7 +767,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
                         return (false, null, string.Format("Groq API error ({0}): {1}", resp.StatusCode, respStr));
                     }
 
-                    var jo = Newtonsoft.Json.Linq.JObject.Parse(respStr);
+                    var jo = JObject.Parse(respStr);
                     string generatedText = jo["choices"]?[0]?["message"]?["content"]?.ToString();
 
                     if (string.IsNullOrWhiteSpace(generatedText))
@@ -919,7 +919,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
             return trim.Trim();
         }
 
-        private static decimal SafeDecimal(Newtonsoft.Json.Linq.JToken token)
+        private static decimal SafeDecimal(JToken token)
         {
             if (token == null) return 0m;
             decimal val;
@@ -930,9 +930,9 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
         /// <summary>
         /// Performs a dry-run of a proposed vendor template against extracted OCR text to ensure correctness.
         /// </summary>
-        public static System.Collections.Generic.List<string> ValidateTemplateDryRun(string ocrText, ExtractedInvoiceData testData, VendorInvoiceTemplate tmpl)
+        public static List<string> ValidateTemplateDryRun(string ocrText, ExtractedInvoiceData testData, VendorInvoiceTemplate tmpl)
         {
-            var result = new System.Collections.Generic.List<string>();
+            var result = new List<string>();
             if (testData == null || testData.Lines == null || testData.Lines.Count == 0)
             {
                 result.Add("Zero line items were extracted with the proposed template.");
@@ -943,7 +943,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
             int pureNumberCount = testData.Lines.Count(l => System.Text.RegularExpressions.Regex.IsMatch((l.Name ?? string.Empty).Trim(), @"^[\d,]+(?:\.\d+)?$"));
             // Flags a column shift when at least 30% of names, rounded up, are pure numbers. With
             // 10 lines that takes 3 names; with 1 line, that single name.
-            if (pureNumberCount > 0 && pureNumberCount >= System.Math.Ceiling(testData.Lines.Count * 0.3))
+            if (pureNumberCount > 0 && pureNumberCount >= Math.Ceiling(testData.Lines.Count * 0.3))
             {
                 result.Add(string.Format("{0} of {1} item names are pure numbers (column shift detected).", pureNumberCount, testData.Lines.Count));
             }
@@ -992,7 +992,7 @@ Extract ALL unique line items in order, removing any duplicate rows captured acr
             if (source == null) return new VendorInvoiceTemplate();
             // A JSON round trip gives a deep copy, so the caller's template is never modified.
             // Only members Newtonsoft serializes are carried over.
-            var tmpl = Newtonsoft.Json.JsonConvert.DeserializeObject<VendorInvoiceTemplate>(Newtonsoft.Json.JsonConvert.SerializeObject(source));
+            var tmpl = JsonConvert.DeserializeObject<VendorInvoiceTemplate>(JsonConvert.SerializeObject(source));
 
             bool thermalWrapDetected = false;
             if (!string.IsNullOrWhiteSpace(ocrText))

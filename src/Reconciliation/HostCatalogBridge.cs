@@ -15,7 +15,7 @@ namespace AIPurchaseEntry.Reconciliation
     /// </summary>
     public static class HostCatalogBridge
     {
-        private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
         /// Verifies if Free Quantity / Bonus entry is enabled in InventoryPlus global settings
@@ -270,7 +270,7 @@ namespace AIPurchaseEntry.Reconciliation
                 _logger.Warn(ex, "HostCatalogBridge.SaveItemAsync encountered exception: " + ex.Message);
 
                 // If the host says the item already exists, the catalogue item of that name is reused.
-                if (ex.ToString().IndexOf("already exist", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                if (ex.ToString().IndexOf("already exist", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     try
                     {

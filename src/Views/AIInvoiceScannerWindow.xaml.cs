@@ -380,8 +380,8 @@ namespace AIPurchaseEntry.Views
                         // file.
                         using (var fileStream = new FileStream(tempFile, FileMode.Create))
                         {
-                            var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(img));
+                            var encoder = new PngBitmapEncoder();
+                            encoder.Frames.Add(BitmapFrame.Create(img));
                             encoder.Save(fileStream);
                         }
                         await ProcessFileAsync(tempFile);

@@ -367,7 +367,7 @@ namespace AIPurchaseEntry.Views
                 var dialog = new OpenFileDialog { Filter = "JSON Files (*.json)|*.json" };
                 if (dialog.ShowDialog() == true)
                 {
-                    var json = System.IO.File.ReadAllText(dialog.FileName);
+                    var json = File.ReadAllText(dialog.FileName);
                     var (importedTemplates, importedAliases) = VendorTemplateService.Instance.ImportTemplatesDetailed(json);
                     // An import that brings only item aliases still counts as a success.
                     if (importedTemplates > 0 || importedAliases > 0)
