@@ -58,10 +58,10 @@ namespace AIPurchaseEntry.Ingestion
                     EnableRaisingEvents = true
                 };
 
-                _watcher.Created += OnFileCreated;
+                _watcher.Created += OnFileArrived;
                 // A file written under a temporary name and then renamed to its final one is seen
                 // only by the rename.
-                _watcher.Renamed += OnFileCreated;
+                _watcher.Renamed += OnFileArrived;
                 _logger.Info("InvoiceFolderWatcher started monitoring: " + settings.WatchFolderPath);
             }
             catch (Exception ex)
@@ -77,15 +77,15 @@ namespace AIPurchaseEntry.Ingestion
                 // Events are disabled before the handler is detached and the watcher disposed, so
                 // no callback runs on a disposed watcher.
                 _watcher.EnableRaisingEvents = false;
-                _watcher.Created -= OnFileCreated;
-                _watcher.Renamed -= OnFileCreated;
+                _watcher.Created -= OnFileArrived;
+                _watcher.Renamed -= OnFileArrived;
                 _watcher.Dispose();
                 _watcher = null;
                 _logger.Debug("InvoiceFolderWatcher stopped.");
             }
         }
 
-        private void OnFileCreated(object sender, FileSystemEventArgs e)
+        private void OnFileArrived(object sender, FileSystemEventArgs e)
         {
             string ext = Path.GetExtension(e.FullPath).ToLowerInvariant();
             // Only PDFs and images are reported. Spreadsheets dropped here are ignored.
